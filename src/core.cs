@@ -69,13 +69,13 @@ namespace PellaVik {
         public static bool DoubleExtension(string name){return Regex.IsMatch(name,@"(?i)\.(pdf|png|jpg|jpeg|txt|docx?|xlsx?|mp3|mp4)\.(exe|scr|com|cpl|bat|cmd|vbs|js)$");}
         public static bool BidiName(string name){return name.Any(c=>(c>=0x202A&&c<=0x202E)||(c>=0x2066&&c<=0x2069));}
         void Inspect(FileInfo file){
-            string path=file.FullName,ext=file.Extension;long size=file.Length;DateTime modified=file.LastWriteTimeUtc;byte[] header=new byte[1024];int n;bool pe;
-            using(FileStream f=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete)){n=f.Read(header,0,header.Length);pe=HasPeHeader(f);}
+            string path=file.FullName,ext=file.Extension;long size=file.Length;DateTime modified=file.LastWriteTimeUtc;byte[] header=new byte[1024];int n=0;bool pe=false;
+            if(size>0)using(FileStream f=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete)){n=f.Read(header,0,header.Length);pe=HasPeHeader(f);}
             var facts=new List<string>();
             if(pe&&!PeExtensions.Contains(ext))facts.Add("pe_content_extension_mismatch");
             if(DoubleExtension(file.Name))facts.Add("double_extension");if(BidiName(file.Name))facts.Add("bidirectional_filename_controls");
             bool code=pe||CodeExtensions.Contains(ext);if(code&&(file.Attributes&FileAttributes.Hidden)!=0)facts.Add("hidden_program_or_script");if(code&&(file.Attributes&FileAttributes.System)!=0)facts.Add("system_attribute_program_or_script");
-            string hash=null,hashGap=null;if(code||o.HashAllFiles){try{hash=Hashing.FileHash(path,ct,o.MaxHashBytes,deadline);hashed++;bytes+=size;}catch(OperationCanceledException){throw;}catch(Exception e){hashGap=e.Message=="hash_size_limit"||e.Message=="time_budget"?e.Message:e.GetType().Name;Gap(path,"hash_"+hashGap);}}
+            string hash=null,hashGap=null;if(code||o.HashAllFiles){try{hash=size>0?Hashing.FileHash(path,ct,o.MaxHashBytes,deadline):Hashing.Bytes(new byte[0]);hashed++;bytes+=size;}catch(OperationCanceledException){throw;}catch(Exception e){hashGap=e.Message=="hash_size_limit"||e.Message=="time_budget"?e.Message:e.GetType().Name;Gap(path,"hash_"+hashGap);}}
             string original="";if(pe){try{original=FileVersionInfo.GetVersionInfo(path).OriginalFilename??"";if(original.Length>0&&!string.Equals(Path.GetFileName(original),file.Name,StringComparison.OrdinalIgnoreCase))facts.Add("pe_original_name_differs");}catch(Exception e){Gap(path,"version_"+e.GetType().Name);}}
             file.Refresh();if(file.Length!=size||file.LastWriteTimeUtc!=modified){Gap(path,"file_changed_during_read");hash=null;hashGap="file_changed_during_read";}
             if(facts.Count>0)Add("file_identity",path,"File identity facts need contextual review. A rename or attribute is not a cheat verdict.","Renamed installers, portable applications, developer output and Windows components can have these properties.",Json.Map(new object[]{"facts",facts,"sha256",hash,"hash_gap",hashGap,"size",size,"last_write_utc",modified.ToString("o"),"pe",pe,"original_name",original}));

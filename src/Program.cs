@@ -1,0 +1,5 @@
+using System;
+using System.Windows.Forms;
+namespace PellaVik {
+    static class Program { [STAThread] static void Main(){Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new MainForm());} }
+}
