@@ -14,6 +14,7 @@ namespace PellaVik {
         [DllImport("kernel32.dll",SetLastError=true)] static extern IntPtr VirtualQueryEx(IntPtr process,IntPtr address,out Info info,IntPtr length);
         [DllImport("kernel32.dll",SetLastError=true,CharSet=CharSet.Unicode)] static extern bool QueryFullProcessImageNameW(IntPtr process,int flags,StringBuilder name,ref int size);
         [DllImport("kernel32.dll",SetLastError=true)] static extern bool CloseHandle(IntPtr handle);
+        static void Count(Dictionary<string,int> counts,string key){int c;counts.TryGetValue(key,out c);counts[key]=c+1;}
         public static string TypeName(uint type){return type==Image?"image":type==Mapped?"mapped":type==Private?"private":"other";}
         public static object Check(string image,long address,long size,uint state,uint type,uint protect){
             if(state!=Commit)return null;uint p=protect&0xFF;bool exec=(p&0xF0)!=0,writable=(p&0xCC)!=0;var facts=new List<string>();
@@ -29,7 +30,7 @@ namespace PellaVik {
                 try{StringBuilder name=new StringBuilder(1024);int length=name.Capacity;string image=QueryFullProcessImageNameW(h,0,name,ref length)?name.ToString():target.ProcessName;processes.Add(Json.Map("pid",target.Id,"image",Privacy.Redact(image)));Info info;long address=0;
                     while(VirtualQueryEx(h,new IntPtr(address),out info,new IntPtr(Marshal.SizeOf(typeof(Info))))!=IntPtr.Zero){
                         if(ct.IsCancellationRequested){status="cancelled_partial";break;}if(DateTime.UtcNow>deadline){status="partial_time_limit";break;}if(++regions>MaxRegions){status="partial_region_limit";break;}
-                        long start=info.BaseAddress.ToInt64(),size=info.RegionSize.ToInt64();if(info.State==Commit){int c;byType.TryGetValue(TypeName(info.Type),out c);byType[TypeName(info.Type)]=c+1;string key="0x"+info.Protect.ToString("x");byProtection.TryGetValue(key,out c);byProtection[key]=c+1;}
+                        long start=info.BaseAddress.ToInt64(),size=info.RegionSize.ToInt64();if(info.State==Commit){Count(byType,TypeName(info.Type));Count(byProtection,"0x"+info.Protect.ToString("x"));}
                         object finding=Check(image,start,size,info.State,info.Type,info.Protect);if(finding!=null){if(rows.Count>=o.MaxRows){status="partial_evidence_limit";break;}rows.Add(finding);}
                         if(size<=0||start+size<=address)break;address=start+size;}
                 }finally{CloseHandle(h);}}

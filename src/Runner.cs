@@ -17,8 +17,8 @@ namespace PellaVik {
         public static string Save(string home,object report,string folder){
             Directory.CreateDirectory(folder);string code=Regex.Replace(Json.Str(Json.Get(report,"case_code")),"[^A-Za-z0-9_-]+","_");
             string path=Path.Combine(folder,"PellaVik-"+(code.Length>0?code+"-":"")+DateTime.UtcNow.ToString("yyyyMMdd-HHmmss"));
-            File.WriteAllText(path+".json",Json.Write(report),new UTF8Encoding(false));File.WriteAllText(path+".html",Html(home,report),new UTF8Encoding(false));
-            File.WriteAllText(path+".sha256",string.Join("",new[]{".json",".html"}.Select(e=>Hashing.Bytes(File.ReadAllBytes(path+e))+"  "+Path.GetFileName(path+e)+"\n")),new UTF8Encoding(false));
+            File.WriteAllText(path+".json",Json.Write(report));File.WriteAllText(path+".html",Html(home,report));
+            File.WriteAllText(path+".sha256",string.Join("",new[]{".json",".html"}.Select(e=>Hashing.Bytes(File.ReadAllBytes(path+e))+"  "+Path.GetFileName(path+e)+"\n")));
             return path;
         }
         static string E(object v){return WebUtility.HtmlEncode(Json.Str(v));}

@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 namespace PellaVik.Tests {
     public class Tests : IDisposable {
@@ -36,14 +37,14 @@ namespace PellaVik.Tests {
                 Assert.Throws<FormatException>(()=>IndicatorSet.Load(Path.Combine(Home(bad),"data")));
         }
 
-        [Fact] public async System.Threading.Tasks.Task ScanReportsFlaggedFilesAndSectionsThatDidNotRun(){
+        [Fact] public async Task ScanReportsFlaggedFilesAndSectionsThatDidNotRun(){
             string folder=Temp();byte[] pe=new byte[128];pe[0]=(byte)'M';pe[1]=(byte)'Z';pe[0x3c]=64;pe[64]=(byte)'P';pe[65]=(byte)'E';
             File.WriteAllBytes(Path.Combine(folder,"notes.txt"),pe);File.WriteAllText(Path.Combine(folder,"invoice.pdf.exe"),"x");File.WriteAllText(Path.Combine(folder,"loader.dll"),"known bad");
             using(ZipArchive z=ZipFile.Open(Path.Combine(folder,"pack.zip"),ZipArchiveMode.Create))z.CreateEntry("../evil.txt");
             if(Environment.OSVersion.Platform==PlatformID.Unix)Process.Start("mkfifo",Path.Combine(folder,"pipe.exe")).WaitForExit();
             string hash=Hashing.Bytes(Encoding.UTF8.GetBytes("known bad"));
             string home=Home("{\"schema\":\"1\",\"indicators\":[{\"sha256\":\""+hash+"\",\"label\":\"loader\",\"source\":\"staff case 12\"}]}");
-            var run=System.Threading.Tasks.Task.Run(()=>Scan(home,Options(folder)));Assert.Same(run,await System.Threading.Tasks.Task.WhenAny(run,System.Threading.Tasks.Task.Delay(60000)));object report=await run;
+            var run=Task.Run(()=>Scan(home,Options(folder)));Assert.Same(run,await Task.WhenAny(run,Task.Delay(60000)));object report=await run;
             var findings=Json.Arr(Json.Get(Json.Get(report,"files"),"findings"));
             Func<string,List<object>> by=id=>findings.Where(f=>Json.Str(Json.Get(f,"id"))==id).ToList();
             Assert.Contains("pe_content_extension_mismatch",(List<string>)Json.Get(Json.Get(by("file_identity").Single(f=>Json.Str(Json.Get(f,"path")).EndsWith("notes.txt")),"facts"),"facts"));
