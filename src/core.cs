@@ -4,9 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Diagnostics;
-using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -65,7 +62,7 @@ namespace PellaVik {
             if(completion=="completed_within_scope"&&gapCounts.Count>0)completion="completed_with_gaps";
             return Json.Map(new object[]{"status",completion,"roots",o.Roots.Select(Privacy.Redact).ToList(),"files_examined",files,"directories",dirs,"files_hashed",hashed,"bytes_hashed",bytes,"archives_inspected",archives,"streams_examined",streams,"links_or_offline_skipped",skippedLinks,"findings",rows,"gaps",gaps,"gap_counts",gapCounts,"gap_examples_capped",gaps.Count>=1000,"limits",Json.Map(new object[]{"minutes",o.Minutes,"max_files",o.MaxFiles,"max_hash_bytes",o.MaxHashBytes,"max_findings",o.MaxRows}),"hash_all_files",o.HashAllFiles,"scope","Each accessible selected file: first 1 KiB plus PE signature offset (up to 1 MiB). PE/program/script candidates (or all files when hash_all_files=true) are hashed up to the size limit. ZIP central-directory metadata only, at most 10000 entries. Named NTFS streams: header inspection only. No extraction, execution, browser history or document-text reading. Partial coverage cannot prove absence."});
         }
-        public static bool HasPeHeader(Stream f){if(f.Length<64)return false;long p=f.Position;try{byte[] h=new byte[64];f.Position=0;if(f.Read(h,0,64)!=64||h[0]!=(byte)'M'||h[1]!=(byte)'Z')return false;int o=BitConverter.ToInt32(h,0x3c);if(o<64||o>1048576||o>f.Length-4)return false;f.Position=o;return f.ReadByte()==(int)'P'&&f.ReadByte()==(int)'E'&&f.ReadByte()==0&&f.ReadByte()==0;}finally{f.Position=p;}}
+        public static bool HasPeHeader(Stream f){if(f.Length<64)return false;long p=f.Position;try{byte[] h=new byte[64];f.Position=0;if(f.Read(h,0,64)!=64||h[0]!='M'||h[1]!='Z')return false;int o=BitConverter.ToInt32(h,0x3c);if(o<64||o>1048576||o>f.Length-4)return false;f.Position=o;return f.ReadByte()=='P'&&f.ReadByte()=='E'&&f.ReadByte()==0&&f.ReadByte()==0;}finally{f.Position=p;}}
         public static bool DoubleExtension(string name){return Regex.IsMatch(name,@"(?i)\.(pdf|png|jpg|jpeg|txt|docx?|xlsx?|mp3|mp4)\.(exe|scr|com|cpl|bat|cmd|vbs|js)$");}
         public static bool BidiName(string name){return name.Any(c=>(c>=0x202A&&c<=0x202E)||(c>=0x2066&&c<=0x2069));}
         void Inspect(FileInfo file){
