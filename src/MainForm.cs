@@ -48,12 +48,12 @@ namespace PellaVik {
             root.Controls.Add(header,0,0);
 
             tabs.Dock=DockStyle.Fill; tabs.Font=Font;
-            var home=new TabPage("Configurer le scan"){BackColor=panel,Padding=new Padding(18)};
+            var setup=new TabPage("Configurer le scan"){BackColor=panel,Padding=new Padding(18)};
             var results=new TabPage("Observations"){BackColor=panel,Padding=new Padding(12)};
-            tabs.TabPages.Add(home); tabs.TabPages.Add(results);
+            tabs.TabPages.Add(setup); tabs.TabPages.Add(results);
             root.Controls.Add(tabs,0,1);
 
-            settings.Dock=DockStyle.Fill; settings.AutoScroll=true; home.Controls.Add(settings);
+            settings.Dock=DockStyle.Fill; settings.AutoScroll=true; setup.Controls.Add(settings);
             var left=new TableLayoutPanel(){Dock=DockStyle.Top,AutoSize=true,ColumnCount=2,RowCount=8};
             left.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,64));
             left.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,36));
